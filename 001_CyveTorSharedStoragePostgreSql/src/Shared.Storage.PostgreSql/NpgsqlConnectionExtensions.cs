@@ -1,0 +1,50 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.CyveTor.Shared.Helpers;
+using Npgsql;
+using Shared.Storage.Databases;
+
+namespace Shared.Storage.PostgreSql
+{
+    public static class NpgsqlConnectionExtensions
+    {
+        public static async Task InsertRowsUsingBulkCopyAsync(this NpgsqlConnection connection, DbTable table, DbRow[] rows, CancellationToken cancellationToken)
+        {
+            if (!rows.Any())
+                return;
+            var importStatement = $"copy {table.Name}({string.Join(",", table.Columns.Select(c => c.Name))}) from stdin";
+            using (var writer = connection.BeginTextImport(importStatement))
+            {
+                foreach (var valueArray in rows)
+                {
+                    await writer.WriteAsync($"{string.Join("\t", valueArray.Select(CreateTextValue))}\n").ConfigureAwait(false);
+                }
+
+                writer.Close();
+            }
+        }
+
+        private static string CreateTextValue(object value)
+        {
+            if (value == null || value == DBNull.Value)
+                return "\\N";
+            if (value is byte || value is int || value is long)
+                return value.ToString();
+            if (value is DateTime)
+                return ((DateTime) value).ToString("o");
+            if (value is string)
+                return ((string) value).Replace("\\", "\\\\").Replace("\b", "\\b").Replace("\f", "\\f").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t").Replace("\v", "\\v");
+            if (value is Boolean)
+            {
+                if ((bool) value == false)
+                    return "f";
+                return "t";
+            }
+            if (value is byte[])
+                return $"\\\\x{((byte[]) value).ToHexString()}";
+            throw new InvalidOperationException($"Unsupported type: {value.GetType().Name}");
+        }
+    }
+}

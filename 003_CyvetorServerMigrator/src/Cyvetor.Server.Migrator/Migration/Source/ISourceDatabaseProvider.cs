@@ -1,0 +1,9 @@
+using System.Data;
+
+namespace CyveTor.Server.Migrator.Migration.Source
+{
+    public interface ISourceDatabaseProvider
+    {
+        IDbConnection OpenConnection();
+    }
+}

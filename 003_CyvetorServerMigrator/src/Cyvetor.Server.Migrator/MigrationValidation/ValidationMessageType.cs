@@ -1,0 +1,8 @@
+namespace CyveTor.Server.Migrator.MigrationValidation
+{
+    public enum ValidationMessageType
+    {
+        Error,
+        Warning,
+    }
+}

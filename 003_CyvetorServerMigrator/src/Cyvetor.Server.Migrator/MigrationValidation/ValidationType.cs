@@ -1,0 +1,10 @@
+namespace CyveTor.Server.Migrator.MigrationValidation
+{
+    public enum ValidationType
+    {
+        DuplicateTimeline,
+        TimelineWithoutKey,
+        TimelineWithInvalidType,
+        TimelineWithInvalidClientVersion,
+    }
+}
