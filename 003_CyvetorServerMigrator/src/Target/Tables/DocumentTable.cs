@@ -224,7 +224,7 @@ namespace CyveTor.Server.Migrator.Migration.Target.Tables
                 indexValue,
                 owner,
                 DateTime.SpecifyKind(updatedUtcTime ?? DateTime.UtcNow, DateTimeKind.Local),
-                timestamp?.Format(),
+                (timestamp ?? RandomSequence.CreateNew()).Format(),
                 content);
         }
 

@@ -1,0 +1,7 @@
+namespace CyveTor.Server.Migrator.Migration.Source.Dto
+{
+    public class SourceFolderStateDto
+    {
+        public string Key { get; set; }
+    }
+}

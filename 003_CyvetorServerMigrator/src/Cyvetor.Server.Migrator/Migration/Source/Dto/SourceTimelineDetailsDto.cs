@@ -1,0 +1,7 @@
+namespace CyveTor.Server.Migrator.Migration.Source.Dto
+{
+    public class SourceTimelineDetailsDto
+    {
+        public string DeviceDisplayName { get; set; }
+    }
+}
