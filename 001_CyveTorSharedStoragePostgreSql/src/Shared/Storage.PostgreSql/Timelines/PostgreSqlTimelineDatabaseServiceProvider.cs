@@ -29,6 +29,7 @@ namespace Shared.Storage.PostgreSql.Timelines
           .SingleInstance();
 
       builder.RegisterType<ChangeLogCache>().SingleInstance();
+      builder.RegisterType<TimestampedDocumentWithAgeCache<Timeline>>().SingleInstance();
 
       builder.Register(
               c => new SqlTimelineDatabase(

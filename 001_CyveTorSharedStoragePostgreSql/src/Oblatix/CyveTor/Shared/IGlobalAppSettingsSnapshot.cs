@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Shared
+{
+    public interface IGlobalAppSettingsSnapshot
+    {
+        string GetValue(string key);
+    }
+}

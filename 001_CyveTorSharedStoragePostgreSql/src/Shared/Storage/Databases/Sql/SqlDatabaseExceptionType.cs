@@ -1,0 +1,7 @@
+namespace Shared.Storage.Databases.Sql
+{
+    public enum SqlDatabaseExceptionType
+    {
+        UniqueKeyViolation
+    }
+}

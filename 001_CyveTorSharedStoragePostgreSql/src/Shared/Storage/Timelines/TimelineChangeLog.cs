@@ -1,0 +1,7 @@
+namespace Shared.Storage.Timelines
+{
+    public class TimelineChangeLog
+    {
+        public string ChangeLogKey { get; set; }
+    }
+}
