@@ -15,12 +15,10 @@ using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Helpers;
-using Shared.Storage.Reporting.RecordReaders.Helpers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Shared.Storage.Reporting.CommonQueries;
 using Shared.Storage.Reporting.ReportQueries.Tags;
-using Oblatix.CyveTor.Server.Reporting;
 
 namespace CyveTorServer.Controllers
 {

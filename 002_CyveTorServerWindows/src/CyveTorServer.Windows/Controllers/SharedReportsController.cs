@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Oblatix.CyveTor.Server.Handlers.Api;
-using Oblatix.CyveTor.Server.Reporting.StatisticsQueries;
 using Oblatix.CyveTor.Server.Serialization.Json;
 using Oblatix.CyveTor.Server.Settings;
 using Microsoft.AspNetCore.Authorization;
@@ -9,12 +8,8 @@ using Microsoft.AspNetCore.Mvc;
 using Shared.Storage.Reporting.CommonQueries;
 using Shared.Storage.Reporting.ReportQueries;
 using Shared.Storage.Reporting.ReportQueries.Tags;
-using Oblatix.CyveTor.Server.Reporting;
-using Shared.Storage.Reporting.RecordReaders.Helpers;
 using Oblatix.CyveTor.Shared.Helpers;
-using Oblatix.CyveTor.Shared.HumanizerExtensions;
 using Oblatix.CyveTor.Server;
-using Oblatix.CyveTor.Shared.Constants;
 using Oblatix.CyveTor.Shared;
 
 namespace CyveTorServer.Controllers

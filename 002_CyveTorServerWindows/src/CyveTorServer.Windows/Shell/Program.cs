@@ -218,7 +218,8 @@ namespace CyveTor.Server.Shell
 			var processInfo = new ProcessStartInfo
 			{
 				Arguments = startupArguments.Arguments + " -wait",
-				FileName = Assembly.GetExecutingAssembly().Location,
+				FileName = Environment.ProcessPath,
+				UseShellExecute = true,
 				Verb = "runas"
 			};
 

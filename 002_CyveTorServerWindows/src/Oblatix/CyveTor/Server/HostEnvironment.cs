@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server
+{
+	public static class HostEnvironment
+	{
+		public static HostEnvironmentType Type { get; set; }
+	}
+}

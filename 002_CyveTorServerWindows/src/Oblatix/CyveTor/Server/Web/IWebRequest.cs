@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.Web
+{
+	public interface IWebRequest
+	{
+		int ApiVersion { get; }
+	}
+}

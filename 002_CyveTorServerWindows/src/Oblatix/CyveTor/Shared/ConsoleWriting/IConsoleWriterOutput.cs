@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Shared.ConsoleWriting
+{
+	public interface IConsoleWriterOutput
+	{
+		void Write(ConsoleWriterEntryType entryType, string entry);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Shared
+{
+	public interface ISettingsSource
+	{
+		DynamicSettings Settings { get; }
+	}
+}

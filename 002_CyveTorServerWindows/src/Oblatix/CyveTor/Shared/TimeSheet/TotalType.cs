@@ -1,0 +1,11 @@
+namespace Oblatix.CyveTor.Shared.TimeSheet
+{
+    public enum TotalType
+    {
+        Total,
+        Day,
+        Week,
+        Month,
+        Year
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Storage.Reporting.CommonQueries
+{
+	public class CommonTimelineOwner
+	{
+		public int UserId { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Shared.Storage.Reporting
+{
+    public enum ReportGroupType
+    {
+        Users
+    }
+}

@@ -1,0 +1,161 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using CyveTor.Server.Migrator.Migration;
+using CyveTor.Tests.Shared;
+using Npgsql;
+using Oblatix.CyveTor.Server;
+using Oblatix.CyveTor.Shared;
+using Server.Shell;
+using Xunit;
+using MigratorSettings = CyveTor.Server.Migrator.Infrastructure.Settings.DynamicSettings;
+
+namespace CyveTor.Server.Tests
+{
+	/// <summary>A fresh PostgreSQL database and the server started on it as Program composes it.</summary>
+	public sealed class ServerOnDatabase : IDisposable
+	{
+		private static readonly string AdminConnectionString = Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES");
+		private readonly string _databaseName = $"cyvetor_server_{Guid.NewGuid():N}";
+		private WebHostController _webHostController;
+
+		public ServerOnDatabase(bool migrated)
+		{
+			Execute(AdminConnectionString, $"create database {_databaseName}");
+			ConnectionString = new NpgsqlConnectionStringBuilder(AdminConnectionString) { Database = _databaseName, Pooling = false }.ConnectionString;
+			if (migrated)
+			{
+				string legacyPath = Path.Combine(Path.GetTempPath(), $"{_databaseName}.db");
+				LegacyDatabaseBuilder.Create(legacyPath, false);
+				var settings = new MigratorSettings(LegacyDatabaseBuilder.CreateSettingsJson(legacyPath, "PostgreSql", ConnectionString), s => { });
+				Assert.Equal(MigratorResult.Success, new ServerMigrator(settings).Execute(false));
+				File.Delete(legacyPath);
+			}
+
+			var globalAppSettings = new GlobalAppSettings();
+			globalAppSettings.AddSource(new MemorySettingsSource(new DynamicSettings()
+				.Update("document.database.type", "PostgreSql").Update("document.database.connectionString", ConnectionString)
+				.Update("timeline.database.type", "PostgreSql").Update("timeline.database.connectionString", ConnectionString)
+				.Update("server.urls", "http://127.0.0.1:0")));
+			_webHostController = new WebHostController(globalAppSettings, () => TimeSpan.Zero);
+			_webHostController.Initialize();
+			Address = _webHostController.Start(false, new ServerStartupArguments(new[] { "-console" }), CancellationToken.None);
+		}
+
+		public string ConnectionString { get; }
+
+		public string Address { get; }
+
+		public string[] RegistryKeys()
+		{
+			using (var connection = new NpgsqlConnection(ConnectionString))
+			{
+				connection.Open();
+				using (var command = new NpgsqlCommand("select RegistryKey from Registry order by RegistryKey", connection))
+				using (var reader = command.ExecuteReader())
+				{
+					return Enumerable.Range(0, int.MaxValue).TakeWhile(_ => reader.Read()).Select(_ => reader.GetString(0)).ToArray();
+				}
+			}
+		}
+
+		public async Task<(HttpStatusCode Status, string Body, HttpResponseMessage Response)> GetHomeAsync(string account, string accept)
+		{
+			using (var client = new HttpClient())
+			{
+				var request = new HttpRequestMessage(HttpMethod.Get, Address + "/");
+				request.Headers.Add("Accept", accept);
+				if (account != null)
+				{
+					request.Headers.Add("X-Windows-Account", account);
+				}
+
+				var response = await client.SendAsync(request);
+				return (response.StatusCode, await response.Content.ReadAsStringAsync(), response);
+			}
+		}
+
+		public void Dispose()
+		{
+			_webHostController.Stop();
+			Execute(AdminConnectionString, $"drop database if exists {_databaseName} with (force)");
+		}
+
+		private static void Execute(string connectionString, string sql)
+		{
+			using (var connection = new NpgsqlConnection(connectionString))
+			{
+				connection.Open();
+				using (var command = new NpgsqlCommand(sql, connection))
+				{
+					command.ExecuteNonQuery();
+				}
+			}
+		}
+	}
+
+	public sealed class MigratedServer : IDisposable
+	{
+		public ServerOnDatabase Server { get; } = new ServerOnDatabase(true);
+
+		public void Dispose() => Server.Dispose();
+	}
+
+	public class HomeTests : IClassFixture<MigratedServer>
+	{
+		private readonly ServerOnDatabase _server;
+
+		public HomeTests(MigratedServer migratedServer)
+		{
+			_server = migratedServer.Server;
+		}
+
+		[Fact]
+		public async Task StartsOnAnEmptyDatabaseCreatingItsTablesAndServesHome()
+		{
+			using (var server = new ServerOnDatabase(false))
+			{
+				Assert.StartsWith("http://127.0.0.1:", server.Address);
+				Assert.Equal(new[] { "DatabaseVersion/Document/1.0.0.0", "DatabaseVersion/Document/1.0.1.0", "DatabaseVersion/Document/1.0.2.0",
+					"DatabaseVersion/Document/1.0.3.0", "DatabaseVersion/Document/1.0.4.0", "DatabaseVersion/Sequence/1.0.0.0",
+					"DatabaseVersion/Timeline/1.0.0.0" }, server.RegistryKeys());
+
+				var (status, body, _) = await server.GetHomeAsync(@"CORP\carol", "text/html");
+
+				Assert.Equal(HttpStatusCode.OK, status);
+				Assert.Contains("Signed in as <strong id=\"currentUser\">CORP", body);
+				Assert.Contains("<span id=\"timelinesPublished\">false</span>", body);
+			}
+		}
+
+		[Fact]
+		public void StartsOnAMigratedDatabaseWithoutUpgrading()
+		{
+			Assert.Equal(new[] { "DatabaseVersion/Document/1.0.4.0", "DatabaseVersion/Sequence/1.0.0.0", "DatabaseVersion/Timeline/1.0.0.0" },
+				_server.RegistryKeys());
+		}
+
+		[Theory]
+		[InlineData(@"CORP\bob", "text/html", HttpStatusCode.OK, new[] { "<strong id=\"currentUser\">Bob Jones</strong>",
+			"<span id=\"roles\">none</span>", "<span id=\"timelinesPublished\">true</span>", "&quot;firstDayOfWeek&quot;:1" })]
+		[InlineData(@"CORP\alice", "text/html", HttpStatusCode.Forbidden, new string[0])]
+		[InlineData(null, "text/html", HttpStatusCode.Unauthorized, new string[0])]
+		[InlineData(@"CORP\bob", "application/vnd.cyvetor.v2+json", HttpStatusCode.OK, new[] { "{\"links\":[{\"rel\":\"self\",\"href\":\"{address}/\"}]}" })]
+		[InlineData(@"CORP\bob", "application/vnd.cyvetor.v3+json", HttpStatusCode.OK, new[] { "{\"_links\":{\"self\":{\"href\":\"{address}/\"}}}" })]
+		public async Task HomeAnswersAsTheUserAndRequestAskFor(string account, string accept, HttpStatusCode expectedStatus, string[] expectedContents)
+		{
+			var (status, body, response) = await _server.GetHomeAsync(account, accept);
+
+			Assert.Equal(expectedStatus, status);
+			Assert.All(expectedContents, c => Assert.Contains(c.Replace("{address}", _server.Address), body));
+			if (status == HttpStatusCode.Unauthorized)
+			{
+				Assert.Equal("Negotiate", response.Headers.WwwAuthenticate.Single().Scheme);
+			}
+		}
+	}
+}
