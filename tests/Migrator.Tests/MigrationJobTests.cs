@@ -20,14 +20,9 @@ namespace Migrator.Tests
         [Fact]
         public void Migrate_IntoEmptyPostgreSql_WritesTheServerDatabase_AndRefusesANonEmptyOne()
         {
-            var adminConnectionString = Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES");
-            Assert.False(string.IsNullOrEmpty(adminConnectionString), "CYVETOR_TEST_POSTGRES is not set");
-            var databaseName = "migrator_" + Guid.NewGuid().ToString("N");
-            Execute(adminConnectionString, $"create database {databaseName}");
-            var connectionString = new NpgsqlConnectionStringBuilder(adminConnectionString) { Database = databaseName, Pooling = false }.ToString();
-
-            try
+            using (var database = new TestPostgreSqlDatabase())
             {
+                var connectionString = database.ConnectionString;
                 var source = Path.Combine(_folder, "legacy.db");
                 LegacyDatabaseBuilder.Create(source);
                 var settings = new DynamicSettings(LegacyDatabaseBuilder.CreateSettingsJson(source, "PostgreSql", connectionString), s => { });
@@ -59,10 +54,6 @@ namespace Migrator.Tests
                 }
 
                 Assert.Equal(MigratorResult.Failed, new ServerMigrator(settings).Execute(false));
-            }
-            finally
-            {
-                Execute(adminConnectionString, $"drop database if exists {databaseName} with (force)");
             }
         }
 
@@ -134,15 +125,6 @@ namespace Migrator.Tests
             {
                 command.CommandText = sql;
                 return command.ExecuteScalar();
-            }
-        }
-
-        private static void Execute(string connectionString, string sql)
-        {
-            using (var connection = new NpgsqlConnection(connectionString))
-            {
-                connection.Open();
-                Scalar(connection, sql);
             }
         }
 

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CyveTor.Server.Migrator.Migration;
 using CyveTor.Tests.Shared;
-using Npgsql;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Shared;
 using Server.Shell;
@@ -17,19 +16,15 @@ using MigratorSettings = CyveTor.Server.Migrator.Infrastructure.Settings.Dynamic
 namespace CyveTor.Server.Tests
 {
 	/// <summary>A fresh PostgreSQL database and the server started on it as Program composes it.</summary>
-	public sealed class ServerOnDatabase : IDisposable
+	public sealed class ServerOnDatabase : TestPostgreSqlDatabase
 	{
-		private static readonly string AdminConnectionString = Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES");
-		private readonly string _databaseName = $"cyvetor_server_{Guid.NewGuid():N}";
 		private WebHostController _webHostController;
 
 		public ServerOnDatabase(bool migrated)
 		{
-			Execute(AdminConnectionString, $"create database {_databaseName}");
-			ConnectionString = new NpgsqlConnectionStringBuilder(AdminConnectionString) { Database = _databaseName, Pooling = false }.ConnectionString;
 			if (migrated)
 			{
-				string legacyPath = Path.Combine(Path.GetTempPath(), $"{_databaseName}.db");
+				string legacyPath = Path.Combine(Path.GetTempPath(), $"{Name}.db");
 				LegacyDatabaseBuilder.Create(legacyPath, false);
 				var settings = new MigratorSettings(LegacyDatabaseBuilder.CreateSettingsJson(legacyPath, "PostgreSql", ConnectionString), s => { });
 				Assert.Equal(MigratorResult.Success, new ServerMigrator(settings).Execute(false));
@@ -46,21 +41,11 @@ namespace CyveTor.Server.Tests
 			Address = _webHostController.Start(false, new ServerStartupArguments(new[] { "-console" }), CancellationToken.None);
 		}
 
-		public string ConnectionString { get; }
-
 		public string Address { get; }
 
 		public string[] RegistryKeys()
 		{
-			using (var connection = new NpgsqlConnection(ConnectionString))
-			{
-				connection.Open();
-				using (var command = new NpgsqlCommand("select RegistryKey from Registry order by RegistryKey", connection))
-				using (var reader = command.ExecuteReader())
-				{
-					return Enumerable.Range(0, int.MaxValue).TakeWhile(_ => reader.Read()).Select(_ => reader.GetString(0)).ToArray();
-				}
-			}
+			return QueryStrings("select RegistryKey from Registry order by RegistryKey");
 		}
 
 		public async Task<(HttpStatusCode Status, string Body, HttpResponseMessage Response)> GetHomeAsync(string account, string accept)
@@ -79,22 +64,10 @@ namespace CyveTor.Server.Tests
 			}
 		}
 
-		public void Dispose()
+		public override void Dispose()
 		{
 			_webHostController.Stop();
-			Execute(AdminConnectionString, $"drop database if exists {_databaseName} with (force)");
-		}
-
-		private static void Execute(string connectionString, string sql)
-		{
-			using (var connection = new NpgsqlConnection(connectionString))
-			{
-				connection.Open();
-				using (var command = new NpgsqlCommand(sql, connection))
-				{
-					command.ExecuteNonQuery();
-				}
-			}
+			base.Dispose();
 		}
 	}
 

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Npgsql;
 using Xunit;
 
 namespace CyveTor.Server.Tests
@@ -16,16 +15,9 @@ namespace CyveTor.Server.Tests
 
 		public SharedReportServer()
 		{
-			using (var connection = new NpgsqlConnection(Server.ConnectionString))
-			{
-				connection.Open();
-				using (var command = new NpgsqlCommand("insert into Document (DocumentType, Id, Key, Timestamp, Content) values " +
-					"('SharedReport', 'h-team', 'SharedReport/h-team', '1', '{\"name\":\"Team report\",\"tagCombinations\":[\"Project\",\"Meeting\"],\"billableFilterType\":0}'), " +
-					"('SharedReport', 'h-billable', 'SharedReport/h-billable', '1', '{\"name\":\"Billable\",\"tagCombinations\":[\"Project\"],\"billableFilterType\":1}')", connection))
-				{
-					command.ExecuteNonQuery();
-				}
-			}
+			Server.Execute("insert into Document (DocumentType, Id, Key, Timestamp, Content) values " +
+				"('SharedReport', 'h-team', 'SharedReport/h-team', '1', '{\"name\":\"Team report\",\"tagCombinations\":[\"Project\",\"Meeting\"],\"billableFilterType\":0}'), " +
+				"('SharedReport', 'h-billable', 'SharedReport/h-billable', '1', '{\"name\":\"Billable\",\"tagCombinations\":[\"Project\"],\"billableFilterType\":1}')");
 		}
 
 		public async Task<(HttpStatusCode Status, string Body)> GetAsync(string pathAndQuery)

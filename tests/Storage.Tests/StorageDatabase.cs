@@ -1,9 +1,7 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using Autofac;
-using Npgsql;
+using CyveTor.Tests.Shared;
 using Oblatix.CyveTor.Shared;
 using Shared.Storage.DatabaseInitialization;
 using Shared.Storage.PostgreSql;
@@ -12,19 +10,9 @@ using Shared.Storage.PostgreSql.Timelines;
 namespace CyveTor.Storage.Tests
 {
     /// <summary>A fresh PostgreSQL database and the container that the storage providers register on it, as the server composes them.</summary>
-    public sealed class StorageDatabase : IDisposable
+    public sealed class StorageDatabase : TestPostgreSqlDatabase
     {
-        private static readonly string AdminConnectionString = Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES");
-        private readonly string _databaseName = $"cyvetor_storage_{Guid.NewGuid():N}";
         private IContainer _container;
-
-        public StorageDatabase()
-        {
-            Execute(AdminConnectionString, $"create database {_databaseName}");
-            ConnectionString = new NpgsqlConnectionStringBuilder(AdminConnectionString) { Database = _databaseName, Pooling = false }.ConnectionString;
-        }
-
-        public string ConnectionString { get; }
 
         public IContainer Container
         {
@@ -51,41 +39,10 @@ namespace CyveTor.Storage.Tests
             Container.Resolve<DatabaseUpdateRunner>().UpdateAllAsync(CancellationToken.None).GetAwaiter().GetResult();
         }
 
-        public void Execute(string sql)
-        {
-            Execute(ConnectionString, sql);
-        }
-
-        public string[] QueryStrings(string sql)
-        {
-            using (var connection = new NpgsqlConnection(ConnectionString))
-            {
-                connection.Open();
-                using (var command = new NpgsqlCommand(sql, connection))
-                using (var reader = command.ExecuteReader())
-                {
-                    var values = new List<string>();
-                    while (reader.Read())
-                        values.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader.IsDBNull(i) ? "null" : Convert.ToString(reader.GetValue(i)))));
-                    return values.ToArray();
-                }
-            }
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             _container?.Dispose();
-            Execute(AdminConnectionString, $"drop database if exists {_databaseName} with (force)");
-        }
-
-        private static void Execute(string connectionString, string sql)
-        {
-            using (var connection = new NpgsqlConnection(connectionString))
-            {
-                connection.Open();
-                using (var command = new NpgsqlCommand(sql, connection))
-                    command.ExecuteNonQuery();
-            }
+            base.Dispose();
         }
 
         private class Settings : IGlobalAppSettingsSnapshot
