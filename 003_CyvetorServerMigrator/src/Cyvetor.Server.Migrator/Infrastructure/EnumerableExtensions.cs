@@ -9,11 +9,6 @@ namespace CyveTor.Server.Migrator.Infrastructure
     {
         public static IEnumerable<T[]> Batch<T>(this IEnumerable<T> source, int size)
         {
-            if (size <= 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(size));
-            }
-
             var batch = new List<T>(size);
             foreach (var item in source)
             {

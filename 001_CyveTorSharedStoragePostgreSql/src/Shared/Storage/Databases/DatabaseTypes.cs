@@ -3,7 +3,5 @@ namespace Shared.Storage.Databases
     public static class DatabaseTypes
     {
         public const string Other = "Other";
-
-        public const string PostgreSql = "PostgreSql";
     }
 }

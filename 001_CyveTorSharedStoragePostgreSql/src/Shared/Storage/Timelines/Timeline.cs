@@ -15,8 +15,6 @@ namespace Shared.Storage.Timelines
         [JsonIgnore]
         public string Timestamp { get; set; }
 
-        public string PublishKey { get; set; }
-
         public string EnvironmentId { get; set; }
 
         public string Name { get; set; }
@@ -24,7 +22,5 @@ namespace Shared.Storage.Timelines
         public JObject Schema { get; set; }
 
         public TimelineChangeLog PublicChangeLog { get; set; }
-
-        public string UpdateProtocol { get; set; }
     }
 }

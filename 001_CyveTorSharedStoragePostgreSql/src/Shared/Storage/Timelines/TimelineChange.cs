@@ -8,8 +8,6 @@ namespace Shared.Storage.Timelines
     /// </summary>
     public class TimelineChange
     {
-        public string ChangeId { get; set; }
-
         public int Sequence { get; set; }
 
         public TimelineChangeType ChangeType { get; set; }

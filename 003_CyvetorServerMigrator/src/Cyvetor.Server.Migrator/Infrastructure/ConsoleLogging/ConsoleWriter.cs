@@ -1,5 +1,3 @@
-using System;
-
 namespace CyveTor.Server.Migrator.Infrastructure.ConsoleLogging
 {
     public static class ConsoleWriter
@@ -12,22 +10,22 @@ namespace CyveTor.Server.Migrator.Infrastructure.ConsoleLogging
 
         public static bool UseNewLineInsteadPreferContinue { get; set; }
 
-        public static void Info(string text, ConsoleLineEnding lineEnding = ConsoleLineEnding.End)
+        public static void Info(string text, ConsoleLineEnding lineEnding)
         {
             Write(ConsoleWriterEntryType.Info, text, lineEnding);
         }
 
-        public static void Warning(string text, ConsoleLineEnding lineEnding = ConsoleLineEnding.End)
+        public static void Warning(string text, ConsoleLineEnding lineEnding)
         {
             Write(ConsoleWriterEntryType.Warning, text, lineEnding);
         }
 
-        public static void Success(string text, ConsoleLineEnding lineEnding = ConsoleLineEnding.End)
+        public static void Success(string text)
         {
-            Write(ConsoleWriterEntryType.Success, text, lineEnding);
+            Write(ConsoleWriterEntryType.Success, text, ConsoleLineEnding.End);
         }
 
-        public static void Error(string text, bool continueLine = false)
+        public static void Error(string text, bool continueLine)
         {
             Write(ConsoleWriterEntryType.Error, text, continueLine ? ConsoleLineEnding.Continue : ConsoleLineEnding.End);
         }
@@ -57,12 +55,7 @@ namespace CyveTor.Server.Migrator.Infrastructure.ConsoleLogging
                 return new ConsoleWriterOutput();
             }
 
-            if (string.Equals(Serializer, "json", StringComparison.OrdinalIgnoreCase))
-            {
-                return new JsonConsoleWriterOutput();
-            }
-
-            throw new NotSupportedException($"Console serializer '{Serializer}' is not supported.");
+            return new JsonConsoleWriterOutput();
         }
     }
 }

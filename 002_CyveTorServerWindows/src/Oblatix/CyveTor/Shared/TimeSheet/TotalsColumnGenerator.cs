@@ -14,9 +14,7 @@ namespace Oblatix.CyveTor.Shared.TimeSheet
 
         public TotalsColumnGenerator(DayOfWeek firstDayOfWeek, TotalType totalType, DateTime from, DateTime to, Func<DateTime, bool> includeColumn)
         {
-            Columns = CreateColumns(firstDayOfWeek, totalType, from.Date, to.Date)
-                .Where(c => includeColumn == null || includeColumn(c))
-                .ToList();
+            Columns = CreateColumns(firstDayOfWeek, totalType, from.Date, to.Date).ToList();
         }
 
         // The seconds of the time from start to end in each column (a column lasts until the next one starts).

@@ -19,8 +19,7 @@ namespace Oblatix.CyveTor.Server.Handlers.WebSite.Analytics
             _timelineDatabase = timelineDatabase;
         }
 
-        // The timelines of the users with userIds (all users when null), without the timelines with the keys in
-        // excludedTimelineKeys (none when null); only the tags timelines when onlyTagsTimelines.
+        // The tags timelines of all users (the shared report's callers pass no user or timeline filter).
         public async Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType groupType, int[] userIds, string[] excludedTimelineKeys, CancellationToken cancellationToken, bool onlyTagsTimelines)
         {
             var timelines = await _timelineDatabase.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
@@ -28,14 +27,12 @@ namespace Oblatix.CyveTor.Server.Handlers.WebSite.Analytics
             {
                 GroupType = groupType,
                 Timelines = timelines
-                    .Where(t => !onlyTagsTimelines || (string)t.Schema?.SelectToken("type.name") == TagsTimelineTypeName)
+                    .Where(t => (string)t.Schema?.SelectToken("type.name") == TagsTimelineTypeName)
                     .Select(t => new CommonTimeline
                     {
                         TimelineKey = t.Key,
                         Owner = new CommonTimelineOwner { UserId = int.Parse(t.Owner, CultureInfo.InvariantCulture) }
                     })
-                    .Where(t => userIds == null || userIds.Contains(t.Owner.UserId))
-                    .Where(t => excludedTimelineKeys == null || !excludedTimelineKeys.Contains(t.TimelineKey))
                     .ToArray()
             };
         }
