@@ -106,7 +106,7 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
                                             "    where ah.ReportId in ({2}) " +
                                             "        and ah.Hour between @FromHour and @ToHour ) ah " +
                                             "left join {0}Activity a on ah.ReportId = a.ReportId and ah.ActivityId = a.ActivityId " +
-                                            (orderAscending.HasValue ? "order by {3}".FormatWith(orderAscending.Value ? "StartLocalTime" : "EndLocalTime desc") : string.Empty);
+                                            (orderAscending.HasValue ? "order by {0}".FormatWith(orderAscending.Value ? "StartLocalTime" : "EndLocalTime desc") : string.Empty);
 
                 return String.Format(sql, TablePrefix, ActivityReportTables.GetActivityTimeTableName(TablePrefix), string.Join(", ", reportIdParameters.Select(p => "@" + p)));
 
@@ -119,7 +119,7 @@ namespace Shared.Storage.PostgreSql.Reporting.ActivityReport
                                       " where ReportId in ({1}) " +
                                       (toTime.HasValue ? "and StartLocalTime < @ToTime " : string.Empty) +
                                       (fromTime.HasValue ? "and EndLocalTime > @FromTime " : string.Empty) +
-                                      (orderAscending.HasValue ? "order by {2}".FormatWith(orderAscending.Value ? "StartLocalTime" : "EndLocalTime desc") : string.Empty);
+                                      (orderAscending.HasValue ? "order by {0}".FormatWith(orderAscending.Value ? "StartLocalTime" : "EndLocalTime desc") : string.Empty);
 
                 return String.Format(sql, TablePrefix, string.Join(", ", reportIdParameters.Select(p => "@" + p)));
             }
