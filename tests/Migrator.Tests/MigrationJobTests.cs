@@ -83,6 +83,22 @@ namespace Migrator.Tests
             Assert.Equal(1, RunProgram("convert", settingsFile));
         }
 
+        [Fact]
+        public void Migrate_ATimelineThatThrows_CompletesWithErrors()
+        {
+            var source = Path.Combine(_folder, "legacy.db");
+            LegacyDatabaseBuilder.Create(source, withFindings: false);
+            using (var connection = new System.Data.SQLite.SQLiteConnection(LegacyDatabaseBuilder.CreateSQLiteConnectionString(source)))
+            {
+                connection.Open();
+                Scalar(connection, "update Change set State = '{' where ChangeId = (select max(ChangeId) from Change where TimelineId = 2)");
+            }
+            var settings = new DynamicSettings(LegacyDatabaseBuilder.CreateSettingsJson(source, "SQLite",
+                LegacyDatabaseBuilder.CreateSQLiteConnectionString(Path.Combine(_folder, "target.db"))), s => { });
+
+            Assert.Equal(MigratorResult.CompletedWithErrors, new ServerMigrator(settings).Execute(false));
+        }
+
         [Theory]
         [InlineData(true, 1, "DuplicateTimeline: Timeline key 'timeline-alice' is used by 2 timelines")]
         [InlineData(false, 0, "Database validation successful!")]

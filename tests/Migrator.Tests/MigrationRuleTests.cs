@@ -105,6 +105,15 @@ namespace Migrator.Tests
             Assert.Null(new SourceChangeDto { EntityType = SourceEntityTypes.Timeline, ChangeType = 1 }.CreateChange(last, id));
         }
 
+        [Fact]
+        public void CreateFromLegacy_SeparatesTheDotNetFrameworkVersionAndServicePackBySemicolons()
+        {
+            IDictionary<string, object> legacy = new ExpandoObject();
+            legacy["dotNetVersion"] = "NETFramework:3.5,SP1";
+
+            Assert.Equal("NETFramework;3.5;SP1", SystemEnvironment.CreateFromLegacy((ExpandoObject)legacy)["dotNet"]);
+        }
+
         [Theory]
         [InlineData("PostgreSql", "bytea")]
         [InlineData("SQLite", "blob")]

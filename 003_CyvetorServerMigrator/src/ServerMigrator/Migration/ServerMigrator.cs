@@ -331,6 +331,7 @@ namespace CyveTor.Server.Migrator.Migration
 					catch (Exception e) when (!abortOnError)
 					{
 						ConsoleWriter.Error(e.ToString(), false);
+						result = false;
 					}
 				}
 

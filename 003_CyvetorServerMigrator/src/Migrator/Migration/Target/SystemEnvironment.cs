@@ -65,12 +65,12 @@ namespace CyveTor.Server.Migrator.Migration.Target
         {
             // split into framework identifier and version
             int separatorIndex = dotNetVersion.IndexOf(':');
-            string dotNetFrameworkIdentifier = separatorIndex == -1 ? string.Empty : dotNetVersion.Substring(0, separatorIndex + 1);
+            string dotNetFrameworkIdentifier = separatorIndex == -1 ? string.Empty : dotNetVersion.Substring(0, separatorIndex);
             dotNetVersion = separatorIndex == -1 ? dotNetVersion : dotNetVersion.Substring(separatorIndex + 1);
 
             // split version into version and service pack / update
             separatorIndex = dotNetVersion.IndexOf(',');
-            string dotNetVersionPart = separatorIndex == -1 ? dotNetVersion : dotNetVersion.Substring(0, separatorIndex + 1);
+            string dotNetVersionPart = separatorIndex == -1 ? dotNetVersion : dotNetVersion.Substring(0, separatorIndex);
             string dotNetServicePackPart = separatorIndex == -1 ? string.Empty : dotNetVersion.Substring(separatorIndex + 1);
             var result = $"{dotNetFrameworkIdentifier};{dotNetVersionPart}" + ((dotNetServicePackPart == string.Empty) ? null : $";{dotNetServicePackPart}");
             return result;
