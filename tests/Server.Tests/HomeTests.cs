@@ -97,6 +97,9 @@ namespace CyveTor.Server.Tests
 					"DatabaseVersion/Document/1.0.3.0", "DatabaseVersion/Document/1.0.4.0", "DatabaseVersion/Sequence/1.0.0.0",
 					"DatabaseVersion/Timeline/1.0.0.0" }, server.RegistryKeys());
 
+				// Only a user who may set server settings gets the Home page: carol is made the administrator.
+				server.Execute(@"insert into Document (DocumentType, Id, Key, IndexValue, Timestamp, Content) values "
+					+ @"('User', '1', 'Windows/CORP\carol', null, '1', '{""username"":""CORP\\carol""}'), ('ServerRoleMember', '1,0,0,1', '1,0,0,1', '1,0,0', '1', '{}')");
 				var (status, body, _) = await server.GetHomeAsync(@"CORP\carol", "text/html");
 
 				Assert.Equal(HttpStatusCode.OK, status);
@@ -113,9 +116,9 @@ namespace CyveTor.Server.Tests
 		}
 
 		[Theory]
-		[InlineData(@"CORP\bob", "text/html", HttpStatusCode.OK, new[] { "<strong id=\"currentUser\">Bob Jones</strong>",
-			"<span id=\"roles\">none</span>", "<span id=\"timelinesPublished\">true</span>", "&quot;firstDayOfWeek&quot;:1" })]
-		[InlineData(@"CORP\alice", "text/html", HttpStatusCode.Forbidden, new string[0])]
+		[InlineData(@"CORP\alice", "text/html", HttpStatusCode.OK, new[] { "<strong id=\"currentUser\">Alice Smith</strong>",
+			"<span id=\"roles\">SetServerSettings</span>", "<span id=\"timelinesPublished\">true</span>", "&quot;firstDayOfWeek&quot;:1" })]
+		[InlineData(@"CORP\bob", "text/html", HttpStatusCode.Forbidden, new string[0])]
 		[InlineData(null, "text/html", HttpStatusCode.Unauthorized, new string[0])]
 		[InlineData(@"CORP\bob", "application/vnd.cyvetor.v2+json", HttpStatusCode.OK, new[] { "{\"links\":[{\"rel\":\"self\",\"href\":\"{address}/\"}]}" })]
 		[InlineData(@"CORP\bob", "application/vnd.cyvetor.v3+json", HttpStatusCode.OK, new[] { "{\"_links\":{\"self\":{\"href\":\"{address}/\"}}}" })]

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using CyveTorServer.Controllers;
 using Newtonsoft.Json.Linq;
 using Oblatix.CyveTor.Server.Handlers.WebSite.Analytics.TimeSheet;
 using Oblatix.CyveTor.Shared.CyveTorGrammar;
@@ -67,6 +68,28 @@ namespace CyveTor.Server.Tests
 			var nodes = builder.GetTreeList();
 			Assert.Equal(new[] { "Total", "A", "B" }, nodes.Select(TagNode.GetDisplayName));
 			Assert.Equal(expectedTotal, nodes[0].RoundedPartialTotals[0]);
+		}
+
+		[Fact]
+		public void TheNodesNotesAreThoseOfItsActivitiesStartingInTheRangeWhateverItsOffset()
+		{
+			var builder = new TimeSheetTreeBuilder(ColumnOptions.Columns, true,
+				new TotalsColumnGenerator(DayOfWeek.Monday, TotalType.Total, Day("2026-03-02"), Day("2026-03-02"), null));
+			foreach (var (start, notes) in new[] { ("2026-03-02T08:00:00", "early"), ("2026-03-02T09:30:00", "late") })
+			{
+				var activity = Activity(start, "2026-03-02T09:45:00", false, "A");
+				activity.Notes = notes;
+				builder.AddActivitiy(activity);
+			}
+
+			var offset = TimeSpan.FromHours(2);
+			Assert.Equal("early", builder.GetTreeList()[1].GetCommentsInRange(new DateTimeOffset(2026, 3, 2, 9, 0, 0, offset), new DateTimeOffset(2026, 3, 2, 11, 0, 0, offset)));
+		}
+
+		[Fact]
+		public void ATableWithoutGroupsIsComplete()
+		{
+			Assert.True(new SharedReportTableViewModel { Groups = new SharedReportTableGroupViewModel[0] }.IsComplete);
 		}
 
 		[Theory]

@@ -178,7 +178,7 @@ namespace CyveTorServer.Controllers
             {
                 var columnItems = nodes
                     .Where(n => !n.IsTotalsNode && n.RoundedPartialTotals[currentPartialTotalIndex] > 0)
-                    .Select(n => new SharedReportTableGroupItemViewModel(TagNode.GetDisplayName(n), n.GetCommentsInRange(column == DateTime.MinValue ? DateTimeOffset.MinValue : column.AddHours(shiftDayStart), totalsColumnGenerator.ColumnsCount > (currentPartialTotalIndex + 1) ? totalsColumnGenerator.Columns[currentPartialTotalIndex + 1].AddHours(shiftDayStart) : (DateTimeOffset?)null), TimeSpan.FromSeconds(n.RoundedPartialTotals[currentPartialTotalIndex]).TotalHours))
+                    .Select(n => new SharedReportTableGroupItemViewModel(TagNode.GetDisplayName(n), n.GetCommentsInRange(column == DateTime.MinValue ? DateTimeOffset.MinValue : new DateTimeOffset(column.AddHours(shiftDayStart), TimeSpan.Zero), totalsColumnGenerator.ColumnsCount > (currentPartialTotalIndex + 1) ? new DateTimeOffset(totalsColumnGenerator.Columns[currentPartialTotalIndex + 1].AddHours(shiftDayStart), TimeSpan.Zero) : (DateTimeOffset?)null), TimeSpan.FromSeconds(n.RoundedPartialTotals[currentPartialTotalIndex]).TotalHours))
                     .OrderByDescending(x => x.TotalHours)
                     .ToArray();
                 

@@ -90,7 +90,7 @@ namespace CyveTorServer.Controllers
 				};
 
 				bool setupIsAuthorized = await _authorizer.IsAuthorizedAsync(Operation.SetServerSettings, CancellationToken.None);
-				if (setupIsAuthorized)
+				if (!setupIsAuthorized)
 				{
 					return new StatusCodeResult((int)System.Net.HttpStatusCode.Forbidden);
 				}

@@ -76,7 +76,7 @@ namespace CyveTorServer.Controllers
 
 		private bool GetIsComplete()
 		{
-			return Groups?.Last().IsComplete ?? true;
+			return Groups?.LastOrDefault()?.IsComplete ?? true;
 		}
 	}
 

@@ -39,7 +39,7 @@ namespace Oblatix.CyveTor.Shared.TimeSheet
         public string GetCommentsInRange(DateTimeOffset from, DateTimeOffset? to)
         {
             var notes = _activities
-                .Where(a => !string.IsNullOrEmpty(a.Notes) && a.StartTime >= from.DateTime && (to == null || a.StartTime < to.Value.DateTime))
+                .Where(a => !string.IsNullOrEmpty(a.Notes) && a.StartTime >= from.UtcDateTime && (to == null || a.StartTime < to.Value.UtcDateTime))
                 .OrderBy(a => a.StartTime)
                 .Select(a => a.Notes)
                 .Distinct()
