@@ -30,7 +30,7 @@ namespace Shared.Storage.PostgreSql
             var npgsqlException = ex as PostgresException;
             if (npgsqlException == null)
                 return null;
-            if (npgsqlException.SqlState == "23505")
+            if (npgsqlException.SqlState == PostgresErrorCodes.UniqueViolation)
                 return SqlDatabaseExceptionType.UniqueKeyViolation;
             return null;
         }
