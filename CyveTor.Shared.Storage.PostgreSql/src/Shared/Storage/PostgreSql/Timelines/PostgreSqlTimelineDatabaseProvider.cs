@@ -27,7 +27,7 @@ namespace Shared.Storage.PostgreSql.Timelines
                 + $"and table_type <> 'view'";
         }
 
-        public string GetChangeRows(string changeLogKey)
+        public string GetChangeRowsSql(string changeLogKey)
         {
             return $"select LastSequence, ContentId from {GetChangeLogChangeTableName(changeLogKey)} "
                    + $"where LastSequence between @FromLastSequence and @ToLastSequence";

@@ -6,7 +6,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
         string ConnectionString { get; }
 
         /// <summary>LastSequence, ContentId of the change rows with LastSequence between @FromLastSequence and @ToLastSequence.</summary>
-        string GetChangeRows(string changeLogKey);
+        string GetChangeRowsSql(string changeLogKey);
 
         /// <summary>The Content of the content row @ContentId.</summary>
         string GetContentSql(string changeLogKey);

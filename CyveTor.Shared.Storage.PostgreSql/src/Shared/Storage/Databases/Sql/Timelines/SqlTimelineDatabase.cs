@@ -61,7 +61,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
             using (var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
             {
                 // The content row that holds fromSequence is the first one whose last sequence is not below it.
-                var changeRows = await connection.ExecuteQueryAsync(_timelineDatabaseProvider.GetChangeRows(changeLogKey), new[]
+                var changeRows = await connection.ExecuteQueryAsync(_timelineDatabaseProvider.GetChangeRowsSql(changeLogKey), new[]
                 {
                     DbQueryParameter.Create("FromLastSequence", fromSequence),
                     DbQueryParameter.Create("ToLastSequence", int.MaxValue)
