@@ -17,9 +17,9 @@ namespace Shared.Storage.PostgreSql
             var importStatement = $"copy {table.Name}({string.Join(",", table.Columns.Select(c => c.Name))}) from stdin";
             using (var writer = connection.BeginTextImport(importStatement))
             {
-                foreach (var valueArray in rows)
+                foreach (var row in rows)
                 {
-                    await writer.WriteAsync($"{string.Join("\t", valueArray.Select(CreateTextValue))}\n").ConfigureAwait(false);
+                    await writer.WriteAsync($"{string.Join("\t", row.Select(CreateTextValue))}\n").ConfigureAwait(false);
                 }
 
                 writer.Close();
