@@ -120,7 +120,7 @@ namespace CyveTorServer.Controllers
 
             var reportQuery = await _analyticsService.CreateReportQueryAsync(ReportGroupType.Users, null, null, CancellationToken.None, true);
             var matcher = new QueryToActivityMatcher(_queryParser, $"#\"(?i:^{sharedReport.TagCombinations[0]})\"");
-            var onlyBillable = sharedReport.BillableFilterType == 1;
+            var onlyBillable = sharedReport.BillableFilterType == (int)TagLabelFilterType.Include;
 
             var totalBy = GetTimeSheetTotalByFromGroupByParam(groupBy);
             var totalsColumnGenerator = new TotalsColumnGenerator(settings.FirstDayOfWeek, totalBy, fromDate.StartDateTime(), toDate.StartDateTime(), null);
