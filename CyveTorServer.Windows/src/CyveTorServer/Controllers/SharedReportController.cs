@@ -96,8 +96,8 @@ namespace CyveTorServer.Controllers
             foreach (var tagCombination in sharedReport.TagCombinations)
             {
                 var query = new GetTagsQuery(fromDate, toDate, null, null, tagCombination, totalBy, new TagLabelFilter(Oblatix.CyveTor.Shared.Tags.Labels.TagLabels.Billable, (TagLabelFilterType)sharedReport.BillableFilterType), reportQuery);
-                var model = await _tagReports.GetAsync(query, CancellationToken.None);
-                tagReportResultByTagCombination.Add(Tuple.Create(tagCombination, model));
+                var tagReportResult = await _tagReports.GetAsync(query, CancellationToken.None);
+                tagReportResultByTagCombination.Add(Tuple.Create(tagCombination, tagReportResult));
             }
 
             return new ObjectResult(SharedReportViewModel.Create(sharedReport.Name, tagReportResultByTagCombination.ToArray()));

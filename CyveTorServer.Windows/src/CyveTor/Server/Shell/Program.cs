@@ -183,8 +183,8 @@ namespace CyveTor.Server.Shell
 						stopWaitHandle.SafeSet();
 					};
 
-					string result = webHostController.Start(true, startupArguments, _cancellationTokenSource.Token);
-					if (!string.IsNullOrEmpty(result))
+					string address = webHostController.Start(true, startupArguments, _cancellationTokenSource.Token);
+					if (!string.IsNullOrEmpty(address))
 					{
 						Console.WriteLine("Press Ctrl+C to stop.");
 						stopWaitHandle.WaitOne();
