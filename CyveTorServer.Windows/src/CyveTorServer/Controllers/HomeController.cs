@@ -99,7 +99,7 @@ namespace CyveTorServer.Controllers
 			}
 
 			return _request.ApiVersion == 2 ? 
-				(ActionResult)new ObjectResult(HomeResource.Create(_uris)) :
+				new ObjectResult(HomeResource.Create(_uris)) :
 				new ObjectResult(V3HomeResource.Create(_uris));
 		}
 	}

@@ -36,7 +36,7 @@ namespace CyveTorServer.Controllers
 			return new SharedReportViewModel
 			{
 				Name = name,
-				Columns = (object[])tagReportResultByTagCombination.FirstOrDefault()?.Item2.Columns,
+				Columns = tagReportResultByTagCombination.FirstOrDefault()?.Item2.Columns,
 				TagCombinations = tagReportResultByTagCombination
 					.Select(SharedReportTagCombinationViewModel.Create).ToArray()
 			};
@@ -61,7 +61,7 @@ namespace CyveTorServer.Controllers
 			{
 				Name = tagCombination,
 				Color = $"#{tagCombination.GetRandomColor().ToRgbString()}",
-				Hours = ((object[])tagReportResult.Columns)
+				Hours = tagReportResult.Columns
 					.Select((c, i) => TimeSpan.FromSeconds(tagReportResult.TotalSeconds.Sum(r => r[i])).TotalHours).
 					ToArray()
 			};
