@@ -23,15 +23,15 @@ namespace CyveTor.Server.Migrator.Migration.Target.Tables
         {
             switch (sourceChange.EntityType)
             {
-                case 1:
+                case SourceEntityTypes.Timeline:
                     return null;
-                case 5:
+                case SourceEntityTypes.Folder:
                     return CreateChange(sourceChange, lastChangeByEntityId, "folder", LegacyEntityValueFactory.CreateFolder(sourceChange.FolderState), changeId);
-                case 3:
+                case SourceEntityTypes.Group:
                     return CreateChange(sourceChange, lastChangeByEntityId, "group", LegacyEntityValueFactory.CreateGroup(sourceChange.GroupState), changeId);
-                case 4:
+                case SourceEntityTypes.GroupList:
                     return CreateChange(sourceChange, lastChangeByEntityId, "groupList", LegacyEntityValueFactory.CreateGroupList(sourceChange.GroupListState), changeId);
-                case 2:
+                case SourceEntityTypes.Activity:
                     return CreateChange(sourceChange, lastChangeByEntityId, "activity", LegacyEntityValueFactory.CreateActivity(sourceChange.ActivityState), changeId);
                 default:
                     throw new System.InvalidOperationException($"Invalid entity type: {sourceChange.EntityType}");
@@ -48,13 +48,13 @@ namespace CyveTor.Server.Migrator.Migration.Target.Tables
             {
                 switch (sourceChange.ChangeType)
                 {
-                    case 1:
+                    case (int)ChangeType.Create:
                         return Change.CreateNew(changeId, entityType, sourceChange.EntityId, newValues);
-                    case 2:
+                    case (int)ChangeType.Update:
                         return lastChangeByEntityId.TryGetValue(sourceChange.EntityId, out var lastChange) ?
                             lastChange.CreateUpdate(changeId, newValues) :
                             Change.CreateNew(changeId, entityType, sourceChange.EntityId, newValues);
-                    case 3:
+                    case (int)ChangeType.Delete:
                         return lastChangeByEntityId.TryGetValue(sourceChange.EntityId, out var lastChangeForDelete) ?
                             lastChangeForDelete.CreateDelete(changeId) :
                             null;
