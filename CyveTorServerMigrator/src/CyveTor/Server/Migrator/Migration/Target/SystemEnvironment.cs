@@ -7,12 +7,10 @@ namespace CyveTor.Server.Migrator.Migration.Target
 {
     public class SystemEnvironment : Dictionary<string, string>
     {
-        public static SystemEnvironment CreateFromLegacy(ExpandoObject systemEnvironment)
+        public static SystemEnvironment CreateFromLegacy(ExpandoObject legacySystemEnvironment)
         {
-            var legacySystemEnvironment = systemEnvironment;
-
             // retrieve individual portions of the string
-            string applicationName = systemEnvironment.GetValueOrDefault("applicationName")?.ToString();
+            string applicationName = legacySystemEnvironment.GetValueOrDefault("applicationName")?.ToString();
             string applicationVersion = legacySystemEnvironment.GetValueOrDefault("applicationVersion")?.ToString();
             string databaseIdentifier = legacySystemEnvironment.GetValueOrDefault("databaseId")?.ToString();
             string deviceName = legacySystemEnvironment.GetValueOrDefault("deviceName")?.ToString();
@@ -72,8 +70,7 @@ namespace CyveTor.Server.Migrator.Migration.Target
             separatorIndex = dotNetVersion.IndexOf(',');
             string dotNetVersionPart = separatorIndex == -1 ? dotNetVersion : dotNetVersion.Substring(0, separatorIndex);
             string dotNetServicePackPart = separatorIndex == -1 ? string.Empty : dotNetVersion.Substring(separatorIndex + 1);
-            var result = $"{dotNetFrameworkIdentifier};{dotNetVersionPart}" + ((dotNetServicePackPart == string.Empty) ? null : $";{dotNetServicePackPart}");
-            return result;
+            return $"{dotNetFrameworkIdentifier};{dotNetVersionPart}" + ((dotNetServicePackPart == string.Empty) ? null : $";{dotNetServicePackPart}");
         }
 
         private void Set(string key, string value)
