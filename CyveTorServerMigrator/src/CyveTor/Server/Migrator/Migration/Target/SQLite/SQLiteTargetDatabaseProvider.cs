@@ -55,16 +55,16 @@ namespace CyveTor.Server.Migrator.Migration.Target.SQLite
             var commandText = string.Join(";", rows.Select((_, i) => CreateInsertSql(table, i)));
             using (var command = transaction.CreateCommand(commandText, CreateInsertCommandParameters(table.Columns, rows.Length)))
             {
-                var ri = 0;
+                var rowIndex = 0;
 
                 foreach (var row in rows)
                 {
                     for (int i = 0; i < row.Count; i++)
                     {
-                        ((IDbDataParameter)command.Parameters[table.Columns.Length * ri + i]).Value = row[i] ?? DBNull.Value;
+                        ((IDbDataParameter)command.Parameters[table.Columns.Length * rowIndex + i]).Value = row[i] ?? DBNull.Value;
                     }
 
-                    ri++;
+                    rowIndex++;
                 }
 
                 command.ExecuteNonQuery();
