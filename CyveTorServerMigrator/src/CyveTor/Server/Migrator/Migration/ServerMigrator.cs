@@ -518,9 +518,9 @@ namespace CyveTor.Server.Migrator.Migration
 			return true;
 		}
 
-		private static Change CreateChange(SourceChangeDto c, System.Collections.Generic.Dictionary<int, Change> lastChangeByEntityId, ref RandomSequence nextChangeId)
+		private static Change CreateChange(SourceChangeDto sourceChange, System.Collections.Generic.Dictionary<int, Change> lastChangeByEntityId, ref RandomSequence nextChangeId)
 		{
-			var change = ChangeLogContentTable.CreateChange(c, lastChangeByEntityId, nextChangeId);
+			var change = ChangeLogContentTable.CreateChange(sourceChange, lastChangeByEntityId, nextChangeId);
 			if (change != null)
 			{
 				lastChangeByEntityId[change.EntityId] = change;
