@@ -493,10 +493,10 @@ namespace CyveTor.Server.Migrator.Migration
 				var writtenPercentage = 0;
 				var writtenEntries = 0;
 				ConsoleWriter.Info("0% ", ConsoleLineEnding.PreferContinue);
-				foreach (var changeBatch in sourceMapEntries.Batch(500))
+				foreach (var entryBatch in sourceMapEntries.Batch(500))
 				{
-					_target.AddEntitySourceMapEntries(transaction, changeLogKey, changeBatch);
-					writtenEntries += changeBatch.Length;
+					_target.AddEntitySourceMapEntries(transaction, changeLogKey, entryBatch);
+					writtenEntries += entryBatch.Length;
 					var previousPercentage = writtenPercentage;
 					writtenPercentage = writtenEntries * 100 / sourceMapEntries.Count;
 					if (previousPercentage / 10 != writtenPercentage / 10)
