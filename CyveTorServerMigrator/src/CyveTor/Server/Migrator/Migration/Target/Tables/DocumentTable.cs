@@ -48,13 +48,13 @@ namespace CyveTor.Server.Migrator.Migration.Target.Tables
             return CreateDbRow("WorkFreeDates", "0", null, null, null, new WorkFreeDatesDto { WorkFreeDates = workFreeDates }, RandomSequence.CreateNew());
         }
 
-        public static DbRow CreateDbRow(this SourceUserDto u)
+        public static DbRow CreateDbRow(this SourceUserDto user)
         {
-            return CreateDbRow("User", u.UserId.ToString(), $"Windows/{u.UserKey}", null, null,
+            return CreateDbRow("User", user.UserId.ToString(), $"Windows/{user.UserKey}", null, null,
                 new TargetUserDto
                 {
-                    Username = u.Username,
-                    Name = u.Name
+                    Username = user.Username,
+                    Name = user.Name
                 }, RandomSequence.CreateNew());
         }
 
@@ -63,19 +63,19 @@ namespace CyveTor.Server.Migrator.Migration.Target.Tables
             return CreateDbRow("Timesheet", timesheetId.ToString(), null, null, ownerId.ToString(), timesheet, RandomSequence.CreateNew());
         }
 
-        public static DbRow CreateDbRow(this SourceServerRoleMemberDto srm)
+        public static DbRow CreateDbRow(this SourceServerRoleMemberDto serverRoleMember)
         {
             return CreateDbRow("ServerRoleMember",
-              $"{srm.ServerRoleId},{srm.ResourceType},{srm.ResourceId},{srm.MemberId}", null,
-              $"{srm.ServerRoleId},{srm.ResourceType},{srm.ResourceId}", null, null, null);
+              $"{serverRoleMember.ServerRoleId},{serverRoleMember.ResourceType},{serverRoleMember.ResourceId},{serverRoleMember.MemberId}", null,
+              $"{serverRoleMember.ServerRoleId},{serverRoleMember.ResourceType},{serverRoleMember.ResourceId}", null, null, null);
         }
 
-        public static DbRow CreateDbRow(this SourceTeamDto t, SourceTeamMemberDto[] teamMembers)
+        public static DbRow CreateDbRow(this SourceTeamDto team, SourceTeamMemberDto[] teamMembers)
         {
-            return CreateDbRow("Team", t.TeamId.ToString(), null, null, null,
+            return CreateDbRow("Team", team.TeamId.ToString(), null, null, null,
                 new TargetTeamDto
                 {
-                    Name = t.Name,
+                    Name = team.Name,
                     Members = teamMembers
                         .Select(tm => new TargetTeamMemberDto
                         {
@@ -87,22 +87,22 @@ namespace CyveTor.Server.Migrator.Migration.Target.Tables
                 }, RandomSequence.CreateNew());
         }
 
-        public static DbRow CreateDbRow(this SourceServerFolderDto sf)
+        public static DbRow CreateDbRow(this SourceServerFolderDto serverFolder)
         {
-            return CreateDbRow("Category", sf.ServerFolderId.ToString(), sf.Name, null, null, null, RandomSequence.CreateNew());
+            return CreateDbRow("Category", serverFolder.ServerFolderId.ToString(), serverFolder.Name, null, null, null, RandomSequence.CreateNew());
         }
 
-        public static DbRow CreateDbRow(this SourceServerFolderGroupDto sfg)
+        public static DbRow CreateDbRow(this SourceServerFolderGroupDto serverFolderGroup)
         {
             return CreateDbRow("CategoryGroup",
-                $"{sfg.TimelineType}/{HashHelper.GetHashAsBase32String(sfg.DisplayKey.ToUpperInvariant())}",
+                $"{serverFolderGroup.TimelineType}/{HashHelper.GetHashAsBase32String(serverFolderGroup.DisplayKey.ToUpperInvariant())}",
                 null,
-                sfg.ServerFolderId.ToString(),
+                serverFolderGroup.ServerFolderId.ToString(),
                 null,
                 new TargetCategoryGroupDto
                 {
-                    Key = sfg.DisplayKey,
-                    GroupType = sfg.GroupType
+                    Key = serverFolderGroup.DisplayKey,
+                    GroupType = serverFolderGroup.GroupType
                 }, RandomSequence.CreateNew());
         }
 
