@@ -73,7 +73,7 @@ namespace CyveTor.Server.Migrator.Migration.Target.SQLite
 
         protected string CreateInsertSql(DbTable table, int index)
         {
-            return string.Format("insert into {0}({1}) ", table.Name, string.Join(",", table.Columns.Select(c => string.Format("{0}", c.Name))))
+            return string.Format("insert into {0}({1}) ", table.Name, string.Join(",", table.Columns.Select(c => c.Name)))
                 + string.Format("values ({0})", string.Join(",", table.Columns.Select(c => "@" + c.Name + index)));
         }
 
