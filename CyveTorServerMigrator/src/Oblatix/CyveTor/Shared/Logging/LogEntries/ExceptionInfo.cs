@@ -51,7 +51,7 @@ namespace Oblatix.CyveTor.Shared.Logging.LogEntries
             {
                 return null;
             }
-            var result = new TExceptionInfo
+            return new TExceptionInfo
             {
                 ErrorType = exception.GetType().ToString(),
                 Message = exception.Message + GetExceptionDetails(exception),
@@ -59,7 +59,6 @@ namespace Oblatix.CyveTor.Shared.Logging.LogEntries
                 Data = exception.Data,
                 InnerExceptionInfo = Create(exception.InnerException)
             };
-            return result;
         }
 
         static string GetExceptionDetails(Exception exception)
