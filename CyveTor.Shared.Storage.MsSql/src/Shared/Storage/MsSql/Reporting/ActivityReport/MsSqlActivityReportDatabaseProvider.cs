@@ -420,16 +420,16 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
             sb.AppendLine($"from (");
 
             bool first = true;
-            foreach (var key in hourQueryByTable)
+            foreach (var hourOperations in hourQueryByTable)
             {
                 if (first) first = false; else sb.AppendLine("union all");
-                sb.AppendLine($"select ReportId, CommonId, {key.Key.HourSign}TotalSeconds");
+                sb.AppendLine($"select ReportId, CommonId, {hourOperations.Key.HourSign}TotalSeconds");
                 if (!string.IsNullOrEmpty(selectColumn)) sb.Append($", {selectColumn}");
-                sb.AppendLine($" from {$"{TablePrefix}TagListBy{key.Key.TimeGrouping}"} where ");
+                sb.AppendLine($" from {$"{TablePrefix}TagListBy{hourOperations.Key.TimeGrouping}"} where ");
 
                 var list = new[]
                 {
-                    HourConditionBuilder.GetHourConditions(key.Value, false),
+                    HourConditionBuilder.GetHourConditions(hourOperations.Value, false),
                     GetHourOfDaySql(hoursOfDay),
                     GetDayOfWeekSql(daysOfWeek, shiftDayStart)
                 };
@@ -504,13 +504,13 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
             sb.AppendLine("select sum(cast(TotalSeconds as bigint)) TotalSeconds from (");
 
             bool first = true;
-            foreach (var key in hourQueryByTable)
+            foreach (var hourOperations in hourQueryByTable)
             {
                 if (first) first = false; else sb.AppendLine("union all");
 
-                sb.AppendLine($"select ReportId, Hour, {key.Key.HourSign}TotalSeconds");
-                sb.AppendLine($"from {GetGroupTimeTableName(key.Key.TimeGrouping, reportGroupType)}");
-                sb.AppendLine(HourConditionBuilder.GetHourConditions(key.Value, true));
+                sb.AppendLine($"select ReportId, Hour, {hourOperations.Key.HourSign}TotalSeconds");
+                sb.AppendLine($"from {GetGroupTimeTableName(hourOperations.Key.TimeGrouping, reportGroupType)}");
+                sb.AppendLine(HourConditionBuilder.GetHourConditions(hourOperations.Value, true));
             }
 
             sb.AppendLine(") t where ");
@@ -534,13 +534,13 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
             sb.Append("CommonId, sum(cast(TotalSeconds as bigint)) TotalSeconds from (");
 
             bool first = true;
-            foreach (var key in hourQueryByTable)
+            foreach (var hourOperations in hourQueryByTable)
             {
                 if (first) first = false; else sb.AppendLine("union all");
 
-                sb.AppendLine($"select ReportId, Hour, CommonId, {key.Key.HourSign}TotalSeconds");
-                sb.AppendLine($"from {GetGroupTimeTableName(key.Key.TimeGrouping, reportGroupType)}");
-                sb.AppendLine(HourConditionBuilder.GetHourConditions(key.Value, true));
+                sb.AppendLine($"select ReportId, Hour, CommonId, {hourOperations.Key.HourSign}TotalSeconds");
+                sb.AppendLine($"from {GetGroupTimeTableName(hourOperations.Key.TimeGrouping, reportGroupType)}");
+                sb.AppendLine(HourConditionBuilder.GetHourConditions(hourOperations.Value, true));
             }
 
             sb.AppendLine(") t where ");
@@ -609,14 +609,14 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
             sb.AppendLine("select ReportId, sum(TotalSeconds) TotalSeconds");
             sb.AppendLine("from (");
             bool first = true;
-            foreach (var key in hourQueryByTable)
+            foreach (var hourOperations in hourQueryByTable)
             {
                 if (first) first = false;
                 else sb.AppendLine("union all");
 
-                sb.AppendLine($"select ReportId, Hour, CommonId, {key.Key.HourSign}TotalSeconds");
-                sb.AppendLine($"from {GetGroupTimeTableName(key.Key.TimeGrouping, reportGroupType)}");
-                sb.AppendLine(HourConditionBuilder.GetHourConditions(key.Value, true));
+                sb.AppendLine($"select ReportId, Hour, CommonId, {hourOperations.Key.HourSign}TotalSeconds");
+                sb.AppendLine($"from {GetGroupTimeTableName(hourOperations.Key.TimeGrouping, reportGroupType)}");
+                sb.AppendLine(HourConditionBuilder.GetHourConditions(hourOperations.Value, true));
             }
 
             sb.AppendLine(") t where ");
@@ -644,14 +644,14 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
             sb.AppendLine("select ReportId, Hour, sum(TotalSeconds) TotalSeconds");
             sb.AppendLine("from (");
             bool first = true;
-            foreach (var key in hourQueryByTable)
+            foreach (var hourOperations in hourQueryByTable)
             {
                 if (first) first = false;
                 else sb.AppendLine("union all");
 
-                sb.AppendLine($"select ReportId, Hour, CommonId, {key.Key.HourSign}TotalSeconds");
-                sb.AppendLine($"from {GetGroupTimeTableName(key.Key.TimeGrouping, reportGroupType)}");
-                sb.AppendLine(HourConditionBuilder.GetHourConditions(key.Value, true));
+                sb.AppendLine($"select ReportId, Hour, CommonId, {hourOperations.Key.HourSign}TotalSeconds");
+                sb.AppendLine($"from {GetGroupTimeTableName(hourOperations.Key.TimeGrouping, reportGroupType)}");
+                sb.AppendLine(HourConditionBuilder.GetHourConditions(hourOperations.Value, true));
             }
 
             sb.AppendLine(") t where ");
@@ -678,14 +678,14 @@ namespace Shared.Storage.MsSql.Reporting.ActivityReport
             sb.AppendLine("select CommonId, Day, sum(TotalSeconds) TotalSeconds");
             sb.AppendLine("from (");
             bool first = true;
-            foreach (var key in hourQueryByTable)
+            foreach (var hourOperations in hourQueryByTable)
             {
                 if (first) first = false;
                 else sb.AppendLine("union all");
 
-                sb.AppendLine($"select ReportId, CommonId, {GetDateSql("Hour", dateType, firstDayOfWeek, shiftDayStart)} Day, {key.Key.HourSign}TotalSeconds, Hour");
-                sb.AppendLine($"from {GetGroupTimeTableName(key.Key.TimeGrouping, reportGroupType)}");
-                sb.AppendLine(HourConditionBuilder.GetHourConditions(key.Value, true));
+                sb.AppendLine($"select ReportId, CommonId, {GetDateSql("Hour", dateType, firstDayOfWeek, shiftDayStart)} Day, {hourOperations.Key.HourSign}TotalSeconds, Hour");
+                sb.AppendLine($"from {GetGroupTimeTableName(hourOperations.Key.TimeGrouping, reportGroupType)}");
+                sb.AppendLine(HourConditionBuilder.GetHourConditions(hourOperations.Value, true));
             }
 
             sb.AppendLine(") t where ");
