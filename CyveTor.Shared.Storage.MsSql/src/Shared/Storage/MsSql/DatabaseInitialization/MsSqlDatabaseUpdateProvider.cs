@@ -62,9 +62,9 @@ namespace Shared.Storage.MsSql.DatabaseInitialization
 
         public bool DatabaseExists()
         {
-            using (var c = OpenConnection())
+            using (var connection = OpenConnection())
             {
-                EnsureSnapshotIsolationAllowed(c, new SqlConnectionStringBuilder(_connectionString).InitialCatalog);
+                EnsureSnapshotIsolationAllowed(connection, new SqlConnectionStringBuilder(_connectionString).InitialCatalog);
             }
 
             return true;
