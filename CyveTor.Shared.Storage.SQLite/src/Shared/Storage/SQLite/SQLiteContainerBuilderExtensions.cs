@@ -57,9 +57,9 @@ namespace Shared.Storage.SQLite
 
             if (platformSpecificAssemblyPaths.Any())
             {
-                var appDomainAssemblyNames = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).Select(a => a.Location).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var appDomainAssemblyPaths = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).Select(a => a.Location).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-                foreach (string platformSpecificAssemblyPath in platformSpecificAssemblyPaths.Where(f => !appDomainAssemblyNames.Contains(f)))
+                foreach (string platformSpecificAssemblyPath in platformSpecificAssemblyPaths.Where(f => !appDomainAssemblyPaths.Contains(f)))
                 {
                     Assembly.LoadFile(platformSpecificAssemblyPath);
                 }

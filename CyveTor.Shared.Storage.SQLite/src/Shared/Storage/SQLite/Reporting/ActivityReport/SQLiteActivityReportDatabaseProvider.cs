@@ -270,7 +270,7 @@ namespace Shared.Storage.SQLite.Reporting.ActivityReport
         {
             string groupBy = String.IsNullOrEmpty(groupByColumns) ? "CommonId" : "CommonId, " + groupByColumns;
             string select = String.IsNullOrEmpty(selectColumns) ? "CommonId" : "CommonId, " + selectColumns;
-            string reportId = select.Contains("ReportId") ? "" : "ReportId, ";
+            string reportIdColumn = select.Contains("ReportId") ? "" : "ReportId, ";
 
             StringBuilder sql = new StringBuilder();
             sql.AppendLine("select {0}, sum(TotalSeconds) TotalSeconds", groupBy);
@@ -284,7 +284,7 @@ namespace Shared.Storage.SQLite.Reporting.ActivityReport
                 else
                     sql.AppendLine("union all");
 
-                sql.AppendLine("select {0}{1}, {2}TotalSeconds", reportId, select, item.Key.HourSign);
+                sql.AppendLine("select {0}{1}, {2}TotalSeconds", reportIdColumn, select, item.Key.HourSign);
                 sql.AppendLine("from {0} where ", $"{TablePrefix}TagListBy{item.Key.TimeGrouping}");
 
                 string[] filters = new[]
