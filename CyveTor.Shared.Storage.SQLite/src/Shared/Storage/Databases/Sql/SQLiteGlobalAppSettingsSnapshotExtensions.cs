@@ -9,8 +9,7 @@ namespace Shared.Storage.Databases.Sql
     {
         public static string GetSQLiteConnectionString(this IGlobalAppSettingsSnapshot appSettingsSnapshot, string databaseName, string databaseType, string defaultDatabaseFileName = "CyveTorCore.db")
         {
-            string connectionString;
-            connectionString = appSettingsSnapshot.GetConnectionString(databaseName, databaseType);
+            string connectionString = appSettingsSnapshot.GetConnectionString(databaseName, databaseType);
             if (connectionString == null)
             {
                 string databasePath = appSettingsSnapshot.GetDatabaseSetting(databaseName, databaseType, "name") ?? defaultDatabaseFileName;
