@@ -55,7 +55,7 @@ namespace CyveTorServer.Controllers
             var sharedReport = await _sharedReportsDatabase.GetSharedReportByHashAsync(id, CancellationToken.None);
             if (sharedReport == null)
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult((int)System.Net.HttpStatusCode.Forbidden);
             }
 
             var settings = await _settingsService.GetAsync(CancellationToken.None);
@@ -79,7 +79,7 @@ namespace CyveTorServer.Controllers
             var sharedReport = await _sharedReportsDatabase.GetSharedReportByHashAsync(hash, CancellationToken.None);
             if (sharedReport == null)
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult((int)System.Net.HttpStatusCode.Forbidden);
             }
 
             if (!Enum.TryParse<TagReportTotalBy>(groupBy, out var totalBy))
@@ -110,7 +110,7 @@ namespace CyveTorServer.Controllers
             var sharedReport = await _sharedReportsDatabase.GetSharedReportByHashAsync(hash, CancellationToken.None);
             if (sharedReport == null)
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult((int)System.Net.HttpStatusCode.Forbidden);
             }
 
             var settings = await _settingsService.GetAsync(CancellationToken.None);
