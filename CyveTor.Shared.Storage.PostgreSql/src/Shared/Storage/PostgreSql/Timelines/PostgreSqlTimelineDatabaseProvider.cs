@@ -24,7 +24,7 @@ namespace Shared.Storage.PostgreSql.Timelines
         {
             return "select table_name from information_schema.tables "
                 + $"where lower(table_name) like '{SqlChangeLogTableNameGenerator.TableNamePrefix.Replace("_", "\\_").ToLowerInvariant()}%' "
-                + $"and table_type <> 'view'";
+                + $"and table_type <> 'VIEW'";
         }
 
         public string GetChangeRowsSql(string changeLogKey)

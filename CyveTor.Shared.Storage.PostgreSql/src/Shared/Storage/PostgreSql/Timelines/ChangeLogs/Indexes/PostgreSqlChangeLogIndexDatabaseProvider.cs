@@ -31,7 +31,7 @@ namespace Shared.Storage.PostgreSql.Timelines.ChangeLogs.Indexes
     {
       return string.Format("select table_name from information_schema.tables where lower(table_name) " +
         @"like '{0}%' " +
-        @"and table_type <> 'view'",
+        @"and table_type <> 'VIEW'",
         SqlChangeLogIndexTableNameGenerator.TableNamePrefix.Replace("_", "\\_").ToLowerInvariant());
     }
 
