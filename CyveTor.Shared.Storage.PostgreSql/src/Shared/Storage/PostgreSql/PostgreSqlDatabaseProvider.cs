@@ -47,7 +47,15 @@ namespace Shared.Storage.PostgreSql
                 using (Profiler.Task("PostgreSql.OpenConnection"))
                 {
                     var connection = new NpgsqlConnection(connectionString);
-                    await connection.OpenAsync(ct).ConfigureAwait(false);
+                    try
+                    {
+                        await connection.OpenAsync(ct).ConfigureAwait(false);
+                    }
+                    catch
+                    {
+                        connection.Dispose();
+                        throw;
+                    }
                     return connection;
                 }
             }, c => c.Dispose());
