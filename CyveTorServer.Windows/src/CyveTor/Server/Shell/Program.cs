@@ -17,7 +17,7 @@ namespace CyveTor.Server.Shell
 {
 	public class Program
 	{
-		private const int Win32ErrorCanceledByUser = -2147467259;
+		private const int Win32ErrorCanceledByUser = 1223;
 		private static readonly Stopwatch _appStopwatch = Stopwatch.StartNew();
 		private static readonly CancellationTokenSource _cancellationTokenSource = new System.Threading.CancellationTokenSource();
 
@@ -231,7 +231,7 @@ namespace CyveTor.Server.Shell
 			catch (System.ComponentModel.Win32Exception exception)
 			{
 				ApplicationLog.WriteError(exception);
-				if (exception.ErrorCode == Win32ErrorCanceledByUser)
+				if (exception.NativeErrorCode == Win32ErrorCanceledByUser)
 				{
 					ConsoleWriter.Error("Canceled by user.");
 					return true;
