@@ -5,25 +5,29 @@ using System.Linq;
 namespace Oblatix.CyveTor.Shared.TimeSheet
 {
     // The columns of a time sheet: the first day of each day, week, month or year from 'from' to 'to',
-    // or one column (DateTime.MinValue) for the whole range.
+    // or one column (DateTime.MinValue) for the whole range; without the columns that includeColumn (when given) leaves out.
     public class TotalsColumnGenerator
     {
+        private readonly List<DateTime> _allColumns;
+
         public List<DateTime> Columns { get; }
 
         public int ColumnsCount => Columns.Count;
 
         public TotalsColumnGenerator(DayOfWeek firstDayOfWeek, TotalType totalType, DateTime from, DateTime to, Func<DateTime, bool> includeColumn)
         {
-            Columns = CreateColumns(firstDayOfWeek, totalType, from.Date, to.Date).ToList();
+            _allColumns = CreateColumns(firstDayOfWeek, totalType, from.Date, to.Date).ToList();
+            Columns = _allColumns.Where(column => includeColumn == null || includeColumn(column)).ToList();
         }
 
-        // The seconds of the time from start to end in each column (a column lasts until the next one starts).
+        // The seconds of the time from start to end in each column (a column lasts until the next one, left out or not, starts).
         public double[] GetColumnSeconds(DateTime start, DateTime end)
         {
             var seconds = new double[ColumnsCount];
             for (int i = 0; i < ColumnsCount; i++)
             {
-                var columnEnd = i + 1 < ColumnsCount ? Columns[i + 1] : DateTime.MaxValue;
+                var next = _allColumns.IndexOf(Columns[i]) + 1;
+                var columnEnd = next < _allColumns.Count ? _allColumns[next] : DateTime.MaxValue;
                 var overlapStart = start > Columns[i] ? start : Columns[i];
                 var overlapEnd = end < columnEnd ? end : columnEnd;
                 if (overlapEnd > overlapStart)
