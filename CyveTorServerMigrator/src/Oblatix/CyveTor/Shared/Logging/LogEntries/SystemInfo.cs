@@ -261,11 +261,11 @@ namespace Oblatix.CyveTor.Shared.Logging.LogEntries
         {
             try {
                 var dotNetVersions = new List<DotNetInfo>();
-                var ndpKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\NET Framework Setup\NDP");
+                using var ndpKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\NET Framework Setup\NDP");
 
                 if (ndpKey != null) {
                     foreach (string versionKeyName in ndpKey.GetSubKeyNames()) {
-                        RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
+                        using RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
                         AddDotNetInfo(versionKey, null, dotNetVersions);
                         AddDotNetInfo(versionKey, "Client", dotNetVersions);
                         AddDotNetInfo(versionKey, "Full", dotNetVersions);
@@ -282,7 +282,8 @@ namespace Oblatix.CyveTor.Shared.Logging.LogEntries
 
         private static void AddDotNetInfo(RegistryKey key, string subKeyName, ICollection<DotNetInfo> dotNetVersions)
         {
-            var versionKey = string.IsNullOrEmpty(subKeyName) ? key : key.OpenSubKey(subKeyName);
+            using var subKey = string.IsNullOrEmpty(subKeyName) ? null : key.OpenSubKey(subKeyName);
+            var versionKey = string.IsNullOrEmpty(subKeyName) ? key : subKey;
             var version = versionKey?.GetValue("Version") as string;
             if (version == null)
             {
