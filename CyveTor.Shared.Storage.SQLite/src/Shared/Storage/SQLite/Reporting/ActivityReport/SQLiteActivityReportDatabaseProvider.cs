@@ -97,7 +97,7 @@ namespace Shared.Storage.SQLite.Reporting.ActivityReport
             tags = tags
                 .Select(
                     t =>
-                        $"Name ||','{(inverse ? " not" : string.Empty)} like '{t.Replace("'", "''")},%'");
+                        $"Name ||','{(inverse ? " not" : string.Empty)} like '{t.Replace("'", "''").Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_")},%' escape '\\'");
             string filter = inverse
                 ? $"{string.Join(" and ", tags)}"
                 : $"{string.Join(" or ", tags)}";
