@@ -67,7 +67,15 @@ namespace Shared.Storage.SQLite
             return new SQLiteDatabase((ct) => Task.Run(() =>
             {
                 IDbConnection connection = _databaseProvider.CreateConnection(connectionString);
-                connection.Open();
+                try
+                {
+                    connection.Open();
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
                 return connection;
             }, ct), c => c.Dispose());
         }
