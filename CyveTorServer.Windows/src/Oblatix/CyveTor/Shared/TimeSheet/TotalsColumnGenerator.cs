@@ -8,7 +8,8 @@ namespace Oblatix.CyveTor.Shared.TimeSheet
     // or one column (DateTime.MinValue) for the whole range; without the columns that includeColumn (when given) leaves out.
     public class TotalsColumnGenerator
     {
-        private readonly List<DateTime> _allColumns;
+        // Where each column ends: the start of the next day/week/month/year, left out or not.
+        private readonly List<DateTime> _columnEnds;
 
         public List<DateTime> Columns { get; }
 
@@ -16,8 +17,10 @@ namespace Oblatix.CyveTor.Shared.TimeSheet
 
         public TotalsColumnGenerator(DayOfWeek firstDayOfWeek, TotalType totalType, DateTime from, DateTime to, Func<DateTime, bool> includeColumn)
         {
-            _allColumns = CreateColumns(firstDayOfWeek, totalType, from.Date, to.Date).ToList();
-            Columns = _allColumns.Where(column => includeColumn == null || includeColumn(column)).ToList();
+            var allColumns = CreateColumns(firstDayOfWeek, totalType, from.Date, to.Date).ToList();
+            var included = Enumerable.Range(0, allColumns.Count).Where(i => includeColumn == null || includeColumn(allColumns[i])).ToList();
+            Columns = included.Select(i => allColumns[i]).ToList();
+            _columnEnds = included.Select(i => i + 1 < allColumns.Count ? allColumns[i + 1] : DateTime.MaxValue).ToList();
         }
 
         // The seconds of the time from start to end in each column (a column lasts until the next one, left out or not, starts).
@@ -26,8 +29,7 @@ namespace Oblatix.CyveTor.Shared.TimeSheet
             var seconds = new double[ColumnsCount];
             for (int i = 0; i < ColumnsCount; i++)
             {
-                var next = _allColumns.IndexOf(Columns[i]) + 1;
-                var columnEnd = next < _allColumns.Count ? _allColumns[next] : DateTime.MaxValue;
+                var columnEnd = _columnEnds[i];
                 var overlapStart = start > Columns[i] ? start : Columns[i];
                 var overlapEnd = end < columnEnd ? end : columnEnd;
                 if (overlapEnd > overlapStart)
